@@ -1,0 +1,9 @@
+namespace VelocityPDF;
+
+/// <summary>
+/// Handlers that catch InvalidOperationException also catch this type.
+/// </summary>
+internal sealed class NetworkException : System.InvalidOperationException
+{
+    public NetworkException(string message) : base(message) { }
+}
