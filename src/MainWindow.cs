@@ -777,7 +777,7 @@ public partial class MainWindow : Window
                     // Results are posted through the Dispatcher because the stream reports from
                     // whatever thread it runs on.
                     _ = AiProxy.Stream(m, ReadSecret, o => Dispatcher.Invoke(() => Post(o)),
-                                       cts.Token).ContinueWith(_ => { _aiCalls.TryRemove(rid, out _); });
+                                       cts.Token).ContinueWith(done => { _aiCalls.TryRemove(rid, out _); });
                     break;
                 }
                 case "aiCancel":
@@ -2792,7 +2792,6 @@ public partial class MainWindow : Window
                 }));
                 res["pyVector"] = PythonVector();
                 reply["cases"] = res;
-                break;
             }
 
             if (action == "arm")

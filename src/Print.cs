@@ -67,8 +67,8 @@ internal static class Print
                 : CoreWebView2PrintOrientation.Portrait;
             s.Duplex = (string?)m["duplex"] switch
             {
-                "long" => CoreWebView2PrintDuplex.LongEdge,
-                "short" => CoreWebView2PrintDuplex.ShortEdge,
+                "long" => CoreWebView2PrintDuplex.TwoSidedLongEdge,
+                "short" => CoreWebView2PrintDuplex.TwoSidedShortEdge,
                 _ => CoreWebView2PrintDuplex.OneSided
             };
             // Any value other than "gray" prints in colour.

@@ -56,6 +56,10 @@ internal static partial class Spell
         string Replacement { [return: MarshalAs(UnmanagedType.LPWStr)] get; }
     }
 
+    /// <summary>The COM class Windows creates for ISpellCheckerFactory.</summary>
+    [ComImport, Guid("7AB36653-1796-484B-BDFA-E74F1DB7C1DC")]
+    private class SpellCheckerFactory { }
+
     public static JsonObject Check(string id, string lang, JsonArray texts)
     {
         var result = new JsonObject { ["type"] = "spell", ["id"] = id };
