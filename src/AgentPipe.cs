@@ -1,0 +1,77 @@
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace VelocityPDF;
+
+/// <summary>
+/// The running window's end of the connection AI apps use: a named pipe open to this user only,
+/// which `VelocityPDF.exe --mcp` (Mcp.cs) connects to. Each request is one line of JSON,
+/// {id, tool, args, from}, and gets back one line: what the window's call returned for it.
+/// Several callers are served at once, each on its own connection.
+/// </summary>
+internal sealed class AgentPipe
+{
+    /// <summary>
+    /// VELOCITYPDF_PIPE when it is set, so a self-test never meets the copy the person at this PC
+    /// is using; otherwise one name for this user.
+    /// </summary>
+    public static string Name =>
+        Environment.GetEnvironmentVariable("VELOCITYPDF_PIPE") is { Length: > 0 } name
+            ? name : "VelocityPDF-agents-" + Environment.UserName;
+
+    private static readonly UTF8Encoding Utf8 = new(false);
+    private readonly Func<JsonObject, Task<JsonNode>> _call;
+    private readonly CancellationTokenSource _stop = new();
+
+    public AgentPipe(Func<JsonObject, Task<JsonNode>> call) => _call = call;
+
+    /// <summary>
+    /// Serves until Stop. Another copy that already serves the name keeps it, and this one ends
+    /// with the error.
+    /// </summary>
+    public async Task ServeAsync()
+    {
+        var first = PipeOptions.FirstPipeInstance;
+        while (!_stop.IsCancellationRequested)
+        {
+            var pipe = new NamedPipeServerStream(Name, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
+                PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly | first);
+            first = PipeOptions.None;
+            try { await pipe.WaitForConnectionAsync(_stop.Token); }
+            catch (OperationCanceledException)
+            {
+                await pipe.DisposeAsync();
+                return;
+            }
+            // The next caller is waited for while this one is answered.
+            _ = Answer(pipe);
+        }
+    }
+
+    private async Task Answer(NamedPipeServerStream pipe)
+    {
+        await using (pipe)
+        {
+            try
+            {
+                using var reader = new StreamReader(pipe, Utf8, false, 4096, leaveOpen: true);
+                using var writer = new StreamWriter(pipe, Utf8, 4096, leaveOpen: true) { NewLine = "\n", AutoFlush = true };
+                string line;
+                while ((line = await reader.ReadLineAsync(_stop.Token)) != null)
+                {
+                    JsonNode answer;
+                    try { answer = await _call(JsonNode.Parse(line)!.AsObject()); }
+                    catch (Exception ex) { answer = new JsonObject { ["error"] = ex.Message }; }
+                    await writer.WriteLineAsync(answer.ToJsonString());
+                }
+            }
+            catch (Exception) { /* the caller went away, or the listener stopped */ }
+        }
+    }
+
+    /// <summary>Ends the listener, so a copy that starts next can take the name.</summary>
+    public void Stop() => _stop.Cancel();
+}
