@@ -24,6 +24,11 @@ internal sealed class AgentPipe
     private static readonly UTF8Encoding Utf8 = new(false);
     private readonly Func<JsonObject, Task<JsonNode>> _call;
     private readonly CancellationTokenSource _stop = new();
+    /// <summary>
+    /// The instance waiting for the next caller and those answering one: while any is open the
+    /// name stays taken, so Stop closes them all.
+    /// </summary>
+    private readonly HashSet<NamedPipeServerStream> _open = [];
 
     public AgentPipe(Func<JsonObject, Task<JsonNode>> call) => _call = call;
 
@@ -33,17 +38,19 @@ internal sealed class AgentPipe
     /// </summary>
     public async Task ServeAsync()
     {
+        string name = Name;
         var first = PipeOptions.FirstPipeInstance;
         while (!_stop.IsCancellationRequested)
         {
-            var pipe = new NamedPipeServerStream(Name, PipeDirection.InOut,
+            var pipe = new NamedPipeServerStream(name, PipeDirection.InOut,
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly | first);
             first = PipeOptions.None;
+            lock (_open) _open.Add(pipe);
             try { await pipe.WaitForConnectionAsync(_stop.Token); }
-            catch (OperationCanceledException)
+            catch (Exception) when (_stop.IsCancellationRequested)
             {
-                await pipe.DisposeAsync();
+                Close(pipe);
                 return;
             }
             // The next caller is waited for while this one is answered.
@@ -53,25 +60,34 @@ internal sealed class AgentPipe
 
     private async Task Answer(NamedPipeServerStream pipe)
     {
-        await using (pipe)
+        try
         {
-            try
+            using var reader = new StreamReader(pipe, Utf8, false, 4096, leaveOpen: true);
+            using var writer = new StreamWriter(pipe, Utf8, 4096, leaveOpen: true) { NewLine = "\n", AutoFlush = true };
+            string line;
+            while ((line = await reader.ReadLineAsync(_stop.Token)) != null)
             {
-                using var reader = new StreamReader(pipe, Utf8, false, 4096, leaveOpen: true);
-                using var writer = new StreamWriter(pipe, Utf8, 4096, leaveOpen: true) { NewLine = "\n", AutoFlush = true };
-                string line;
-                while ((line = await reader.ReadLineAsync(_stop.Token)) != null)
-                {
-                    JsonNode answer;
-                    try { answer = await _call(JsonNode.Parse(line)!.AsObject()); }
-                    catch (Exception ex) { answer = new JsonObject { ["error"] = ex.Message }; }
-                    await writer.WriteLineAsync(answer.ToJsonString());
-                }
+                JsonNode answer;
+                try { answer = await _call(JsonNode.Parse(line)!.AsObject()); }
+                catch (Exception ex) { answer = new JsonObject { ["error"] = ex.Message }; }
+                await writer.WriteLineAsync(answer.ToJsonString());
             }
-            catch (Exception) { /* the caller went away, or the listener stopped */ }
         }
+        catch (Exception) { /* the caller went away, or the listener stopped */ }
+        finally { Close(pipe); }
+    }
+
+    private void Close(NamedPipeServerStream pipe)
+    {
+        lock (_open) _open.Remove(pipe);
+        pipe.Dispose();
     }
 
     /// <summary>Ends the listener, so a copy that starts next can take the name.</summary>
-    public void Stop() => _stop.Cancel();
+    public void Stop()
+    {
+        _stop.Cancel();
+        lock (_open)
+            foreach (var pipe in _open) pipe.Dispose();
+    }
 }

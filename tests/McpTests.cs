@@ -59,7 +59,7 @@ public class McpTests
         Assert.Equal(new[] { "open_file", "read_text", "web_page_to_pdf", "save_as" },
             answers[2]["result"]!["tools"]!.AsArray().Select(t => (string?)t!["name"]));
 
-        Assert.False((bool)answers[3]["result"]!["isError"]!);
+        Assert.False((bool)answers[3]["result"]!["isError"]!, answers[3].ToJsonString());
         Assert.Equal("Page one", (string?)JsonNode.Parse((string)answers[3]["result"]!["content"]![0]!["text"]!)!["pages"]![0]);
         Assert.True((bool)answers[4]["result"]!["isError"]!);
         Assert.Equal("No document is open.", (string?)answers[4]["result"]!["content"]![0]!["text"]);
@@ -89,8 +89,9 @@ public class McpTests
         first.Stop();
         await serving.WaitAsync(TimeSpan.FromSeconds(10));
         var second = new AgentPipe(req => Task.FromResult<JsonNode>(new JsonObject { ["by"] = "second" }));
-        _ = Task.Run(second.ServeAsync);
+        serving = Task.Run(second.ServeAsync);
         Assert.Equal("second", (string?)(await Ask(new JsonObject { ["id"] = "c" }))["by"]);
         second.Stop();
+        await serving.WaitAsync(TimeSpan.FromSeconds(10));
     }
 }
