@@ -2,12 +2,19 @@
 // README.md). Each listens on 127.0.0.1 only, at the port it is given.
 using VelocityPDF.Stubs;
 
-if (args.Length != 2 || args[0] != "chat" || !int.TryParse(args[1], out int port))
+IDisposable? server = args switch
+{
+    ["chat", var port] when int.TryParse(port, out int p) => new ChatStub(p),
+    ["pki", var port, var folder, .. var rest] when int.TryParse(port, out int p) && rest.Length <= 1 =>
+        new PkiStub(p, folder, rest.Length == 1 ? rest[0] : "stand-in"),
+    _ => null,
+};
+if (server == null)
 {
     Console.Error.WriteLine("usage: dotnet run --project stubs -- chat PORT");
+    Console.Error.WriteLine("       dotnet run --project stubs -- pki PORT FOLDER [PFX-PASSWORD]");
     return 2;
 }
-using var chat = new ChatStub(port);
-Console.WriteLine($"chat stand-in: http://127.0.0.1:{port}/v1/chat/completions");
+Console.WriteLine($"listening on http://127.0.0.1:{args[1]}/");
 await Task.Delay(Timeout.Infinite);
 return 0;

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using VelocityPDF.Stubs;
 
@@ -14,10 +12,7 @@ public sealed class AiProxyTests : IDisposable
 
     public AiProxyTests()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        _port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        _port = Local.FreePort();
         _chat = new ChatStub(_port);
     }
 

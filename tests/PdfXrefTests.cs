@@ -1,41 +1,14 @@
-using System.IO.Compression;
 using System.Text;
+using static VelocityPDF.Tests.Pdfs;
 
 namespace VelocityPDF.Tests;
 
 public class PdfXrefTests
 {
-    const string Head = "%PDF-1.7\n";
-    static readonly (int, string)[] Pages =
-    [
-        (1, "<< /Type /Catalog /Pages 2 0 R >>"),
-        (2, "<< /Type /Pages /Kids [3 0 R] /Count 1 >>"),
-        (3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] >>"),
-    ];
-
-    /// <summary>Appends objects and a classic table; shift moves every place the table gives.</summary>
-    static string Revision(string pdf, (int N, string Body)[] objects, string trailer, int shift = 0)
-    {
-        var sb = new StringBuilder(pdf);
-        var places = new List<(int N, int At)>();
-        foreach (var (n, body) in objects) { places.Add((n, sb.Length)); sb.Append($"{n} 0 obj\n{body}\nendobj\n"); }
-        int xref = sb.Length;
-        sb.Append("xref\n");
-        foreach (var (n, at) in places) sb.Append($"{n} 1\n{at + shift:D10} 00000 n \n");
-        return sb.Append($"trailer\n{trailer}\nstartxref\n{xref}\n%%EOF\n").ToString();
-    }
-
     static PdfXref Read(string text) => new(text, Encoding.Latin1.GetBytes(text));
 
     static Dictionary<string, object> Dict(PdfXref x, int n, int view = 0) =>
         Assert.IsType<Dictionary<string, object>>(x.Get(n, view));
-
-    static byte[] Flate(byte[] data)
-    {
-        var o = new MemoryStream();
-        using (var z = new ZLibStream(o, CompressionLevel.Optimal)) z.Write(data);
-        return o.ToArray();
-    }
 
     [Fact]
     public void AClassicTableEvenWhenSlightlyOff()
@@ -53,46 +26,17 @@ public class PdfXrefTests
     [Fact]
     public void ACrossReferenceStreamWithAnObjectStream()
     {
-        string one = "<< /Type /Catalog /Pages 2 0 R >>", two = "<< /Type /Pages /Kids [] /Count 0 >>";
-        string header = $"1 0 2 {one.Length + 1} ";
-        byte[] packed = Flate(Encoding.Latin1.GetBytes(header + one + " " + two));
-        var file = new MemoryStream();
-        void Text(string s) => file.Write(Encoding.Latin1.GetBytes(s));
-        Text(Head);
-        int objStm = (int)file.Length;
-        Text($"5 0 obj\n<< /Type /ObjStm /N 2 /First {header.Length} /Filter /FlateDecode /Length {packed.Length} >>\nstream\n");
-        file.Write(packed);
-        Text("\nendstream\nendobj\n");
-        int xrefAt = (int)file.Length;
-        // Rows of W [1 2 1], written with the PNG Up predictor as writers do.
-        byte[][] rows =
-        [
-            [0, 0, 0, 255], [2, 0, 5, 0], [2, 0, 5, 1], [0, 0, 0, 0], [0, 0, 0, 0],
-            [1, (byte)(objStm >> 8), (byte)objStm, 0], [1, (byte)(xrefAt >> 8), (byte)xrefAt, 0],
-        ];
-        var predicted = new List<byte>();
-        byte[] above = new byte[4];
-        foreach (var row in rows)
-        {
-            predicted.Add(2);
-            predicted.AddRange(row.Select((b, i) => (byte)(b - above[i])));
-            above = row;
-        }
-        byte[] table = Flate(predicted.ToArray());
-        Text($"6 0 obj\n<< /Type /XRef /Size 7 /W [1 2 1] /Root 1 0 R /Filter /FlateDecode " +
-             $"/DecodeParms << /Predictor 12 /Columns 4 >> /Length {table.Length} >>\nstream\n");
-        file.Write(table);
-        Text($"\nendstream\nendobj\nstartxref\n{xrefAt}\n%%EOF\n");
-        byte[] pdf = file.ToArray();
-
-        var x = new PdfXref(Encoding.Latin1.GetString(pdf), pdf);
+        byte[] pdf = WithObjectStream();
+        string text = Encoding.Latin1.GetString(pdf);
+        var x = new PdfXref(text, pdf);
         Assert.Null(x.Error);
         Assert.True(x.Chain[0].IsStream);
         Assert.Equal(new PdfXref.Ref(2, 0), Dict(x, 1)["Pages"]);
-        Assert.Equal(0m, Dict(x, 2)["Count"]);
-        Assert.Equal(objStm, x.PlaceOf(2));
-        Assert.Null(x.Get(3));
-        Assert.StartsWith(header, Encoding.Latin1.GetString(x.Decode(x.Get(5) as PdfXref.Stream)!));
+        Assert.Equal(1m, Dict(x, 2)["Count"]);
+        Assert.Equal(text.IndexOf("5 0 obj"), x.PlaceOf(2));
+        Assert.Equal(new PdfXref.Name("Page"), Dict(x, 3)["Type"]);
+        Assert.Null(x.Get(4));
+        Assert.StartsWith("1 0 2 ", Encoding.Latin1.GetString(x.Decode(x.Get(5) as PdfXref.Stream)!));
     }
 
     [Fact]
