@@ -6,7 +6,7 @@ import * as pdfjs from './lib/pdf.min.mjs';
 pdfjs.GlobalWorkerOptions.workerSrc = './lib/pdf.worker.min.mjs';
 const { PDFDocument, StandardFonts, PDFName, PDFString } = window.PDFLib;
 const host = window.chrome.webview;
-const $ = (selector) => document.querySelector(selector);
+export const $ = (selector) => document.querySelector(selector);
 
 // ------------------------------------------------------------------ talking to the window
 
@@ -25,12 +25,11 @@ export function ask(cmd, fields, answers) {
     send(cmd, { ...fields, id });
   });
 }
-const byId = (...types) => (m, id) => types.includes(m.type) && m.id === id;
+export const byId = (...types) => (m, id) => types.includes(m.type) && m.id === id;
 
-/** The next message of a type, for commands whose answer carries no id. */
-export function next(type) {
-  return new Promise((resolve) => waits.push({ answers: (m) => m.type === type, resolve }));
-}
+/** The next message that fits, for commands whose answer carries no id. */
+export function waitFor(fits) { return new Promise((resolve) => waits.push({ answers: fits, resolve })); }
+export const next = (type) => waitFor((m) => m.type === type);
 
 host.addEventListener('message', (e) => {
   const m = e.data;
@@ -42,9 +41,9 @@ host.addEventListener('message', (e) => {
 // ------------------------------------------------------------------ what is shown
 
 export const docs = [];
-export const state = { shown: null, licence: null };
+export const state = { shown: null, licence: null, opening: null, lastError: null };
 
-function notice(text, kind = '', key = null) {
+export function notice(text, kind = '', key = null) {
   if (key) document.querySelector(`#notices [data-key="${key}"]`)?.remove();
   const div = document.createElement('div');
   div.className = kind;
@@ -59,7 +58,7 @@ function notice(text, kind = '', key = null) {
 }
 
 on('busy', (m) => { $('#busy').hidden = !m.text; $('#busy').textContent = m.text ? m.text + '…' : ''; });
-on('error', (m) => { $('#busy').hidden = true; notice(m.message, 'error'); });
+on('error', (m) => { $('#busy').hidden = true; state.lastError = m.message; notice(m.message, 'error'); });
 on('cancel', () => { $('#busy').hidden = true; });
 
 function setDirty() { send('dirty', { value: docs.some((d) => d.dirty) }); }
@@ -204,7 +203,7 @@ export async function openFiles(files) {
 }
 
 const openPurposes = ['main', 'create', 'scan'];
-on('files', (m) => { if (openPurposes.includes(m.purpose)) openFiles(m.files); });
+on('files', (m) => { if (openPurposes.includes(m.purpose)) state.opening = openFiles(m.files); });
 
 on('clipboard', async (m) => {
   if (m.paths) for (const path of m.paths) send('openPath', { path });
@@ -223,7 +222,7 @@ export function base64(bytes) {
   return btoa(s);
 }
 
-const failedWords = {
+export const failedWords = {
   readonly: 'the file is read-only. Save it under another name (Save As).',
   locked: 'another program has the file open. Close it there, or save under another name.',
   full: 'the disk is full.',
@@ -439,6 +438,8 @@ const actions = {
   theme: () => theme(!document.documentElement.classList.contains('dark')),
   close: (button) => button.closest('dialog').close(),
 };
+
+export { pdfjs, actions };
 
 document.addEventListener('click', (e) => {
   // Outside addresses open in the browser, never in the window.
