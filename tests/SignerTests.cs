@@ -184,3 +184,15 @@ public class SignerTests(PkiFixture pki) : IClassFixture<PkiFixture>
         Assert.Equal("it is a delta CRL, which lists only the latest changes", why);
     }
 }
+
+public class TestPkiTests
+{
+    [Fact]
+    public void TheSelfTestsSignatureCasesPass()
+    {
+        var cases = TestPki.Command(new JsonObject { ["id"] = "t" })["cases"]!;
+        Assert.Equal(("ok", "refused", "noticed", "020300007F"), ((string?)cases["signed"], (string?)cases["changedByte"],
+            (string?)cases["appended"], (string?)cases["paddedSerial"]));
+        Assert.StartsWith("refused: ", (string?)cases["badOcsp"]);
+    }
+}
