@@ -39,23 +39,30 @@ internal sealed class AgentPipe
     public async Task ServeAsync()
     {
         string name = Name;
-        var first = PipeOptions.FirstPipeInstance;
-        while (!_stop.IsCancellationRequested)
+        var pipe = Listen(name, PipeOptions.FirstPipeInstance);
+        while (true)
         {
-            var pipe = new NamedPipeServerStream(name, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly | first);
-            first = PipeOptions.None;
-            lock (_open) _open.Add(pipe);
             try { await pipe.WaitForConnectionAsync(_stop.Token); }
             catch (Exception) when (_stop.IsCancellationRequested)
             {
                 Close(pipe);
                 return;
             }
-            // The next caller is waited for while this one is answered.
-            _ = Answer(pipe);
+            // The next caller's instance is there before this one is answered, so the name is
+            // never without one; on Linux the last instance to close takes the name with it.
+            var caller = pipe;
+            pipe = Listen(name, PipeOptions.None);
+            _ = Answer(caller);
         }
+    }
+
+    private NamedPipeServerStream Listen(string name, PipeOptions first)
+    {
+        var pipe = new NamedPipeServerStream(name, PipeDirection.InOut,
+            NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly | first);
+        lock (_open) _open.Add(pipe);
+        return pipe;
     }
 
     private async Task Answer(NamedPipeServerStream pipe)
