@@ -150,7 +150,7 @@ internal static class Signer
     internal static Result Sign(byte[] pdf, X509Certificate2 cert, X509Certificate2Collection chain, string? tsa, bool ltv)
     {
         var x = Read(pdf);
-        var root = x.Trailer("Root") as Ref ?? throw Unreadable();
+        var root = (Ref)x.Trailer("Root")!;
         var catalog = new Dictionary<string, object>(x.Dict(root) ?? throw Unreadable());
         var pageRef = FirstPage(x, catalog);
         int next = NextNumber(x);
@@ -317,7 +317,7 @@ internal static class Signer
         }
 
         // What a DSS there already holds is kept, and what it already holds is not added twice.
-        var root = x.Trailer("Root") as Ref ?? throw Unreadable();
+        var root = (Ref)x.Trailer("Root")!;
         var catalog = new Dictionary<string, object>(x.Dict(root) ?? throw Unreadable());
         var dssAt = Get(catalog, "DSS") as Ref;
         var dss = new Dictionary<string, object>(x.Dict(Get(catalog, "DSS")) ?? []);
@@ -327,8 +327,7 @@ internal static class Signer
         foreach (var (key, items) in new[] { ("Certs", certs.Select(c => c.RawData).ToList()), ("OCSPs", ocsps), ("CRLs", crls) })
         {
             var list = new List<object>(x.Resolve(Get(dss, key)) as List<object> ?? []);
-            var have = list.Select(r => x.Decode(x.Resolve(r) as PdfXref.Stream)).Where(b => b != null)
-                .Select(b => Convert.ToBase64String(b!)).ToHashSet();
+            var have = Streams(x, list).Select(Convert.ToBase64String).ToHashSet();
             int count = 0;
             foreach (var item in items)
             {
@@ -518,9 +517,10 @@ internal static class Signer
         if (x.Canon(now) == x.Canon(then)) return true;
         if (now is List<object> a && then is List<object> b)
         {
-            var had = b.Select(x.Canon).ToList();
-            return had.All(h => a.Select(x.Canon).Contains(h)) &&
-                   a.Where(i => !had.Contains(x.Canon(i))).All(i => IsSignature(x, x.Dict(i)));
+            var had = b.Select(x.Canon).ToHashSet();
+            var has = a.Select(x.Canon).ToList();
+            return had.All(has.Contains) &&
+                   a.Where((_, i) => !had.Contains(has[i])).All(i => IsSignature(x, x.Dict(i)));
         }
         if (now is not Dictionary<string, object> d1 || then is not Dictionary<string, object> d0) return false;
         foreach (string key in d1.Keys.Union(d0.Keys))
@@ -687,10 +687,13 @@ internal static class Signer
     private static (List<byte[]> Certs, List<byte[]> Ocsps, List<byte[]> Crls) Dss(PdfXref x)
     {
         var dss = x.Dict(Get(x.Dict(x.Trailer("Root")), "DSS"));
-        List<byte[]> Items(string key) => (x.Resolve(Get(dss, key)) as List<object> ?? [])
-            .Select(r => x.Decode(x.Resolve(r) as PdfXref.Stream)).Where(b => b != null).Select(b => b!).ToList();
-        return (Items("Certs"), Items("OCSPs"), Items("CRLs"));
+        return (Streams(x, Get(dss, "Certs")), Streams(x, Get(dss, "OCSPs")), Streams(x, Get(dss, "CRLs")));
     }
+
+    /// <summary>The bytes of each stream an array (or a reference to one) lists.</summary>
+    private static List<byte[]> Streams(PdfXref x, object? array) =>
+        (x.Resolve(array) as List<object> ?? []).Select(r => x.Decode(x.Resolve(r) as PdfXref.Stream))
+            .Where(b => b != null).Select(b => b!).ToList();
 
     // ---------------------------------------------------------------- writing
 
