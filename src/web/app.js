@@ -29,7 +29,8 @@ export const byId = (...types) => (m, id) => types.includes(m.type) && m.id === 
 
 /** The next message that fits, for commands whose answer carries no id. */
 export function waitFor(fits) { return new Promise((resolve) => waits.push({ answers: fits, resolve })); }
-export const next = (type) => waitFor((m) => m.type === type);
+/** Matches the answer to a command that carries no id back: the next message of its type. */
+export const typed = (type) => (m) => m.type === type;
 
 host.addEventListener('message', (e) => {
   const m = e.data;
@@ -134,9 +135,7 @@ $('#recent').onchange = (e) => {
 
 /** The sRGB profile, as the output intent of a PDF made from a picture, when the window has one. */
 async function outputIntent(pdf) {
-  const answer = next('icc');
-  send('icc');
-  const icc = await answer;
+  const icc = await ask('icc', {}, typed('icc'));
   if (!icc.url) return;
   const profile = new Uint8Array(await (await fetch(icc.url)).arrayBuffer());
   const stream = pdf.context.flateStream(profile, { N: 3 });
@@ -269,9 +268,7 @@ const papers = { A4: [8.27, 11.69], Letter: [8.5, 11], Legal: [8.5, 14], A3: [11
 
 async function openPrint() {
   if (!state.shown) return;
-  const answer = next('printers');
-  send('printers');
-  const m = await answer;
+  const m = await ask('printers', {}, typed('printers'));
   const printer = $('#printer');
   printer.replaceChildren(...m.printers.map((p) => new Option(p.name, p.name, false, p.name === m.def)));
   printer.onchange = () => {
@@ -308,13 +305,11 @@ async function printNow() {
     await img.decode();
     pages.append(img);
   }
-  const done = next('printed');
-  send('print', {
+  const r = await ask('print', {
     printer: $('#printer').value, copies: Number($('#copies').value) || 1, landscape,
     duplex: $('#duplex').disabled ? '' : $('#duplex').value, color: $('#color').disabled ? 'color' : $('#color').value,
     collate: $('#collate').checked, paperW: papers[$('#paper').value][0], paperH: papers[$('#paper').value][1],
-  });
-  const r = await done;
+  }, typed('printed'));
   pages.replaceChildren();
   style.remove();
   notice(r.error ? 'Printing failed: ' + r.error : r.status === 'ok' ? 'Sent to the printer.'

@@ -1,7 +1,7 @@
 // The page's second half: filling in forms (spelling, voice typing, the field's own font),
 // digital signatures, the AI assistant, and the AI apps that work with Eldano PDF.
 import {
-  $, on, send, ask, byId, next, waitFor, notice, docs, state, changed, save, base64, failedWords, pdfjs, actions,
+  $, on, send, ask, byId, typed, waitFor, notice, docs, state, changed, save, base64, failedWords, pdfjs, actions,
 } from './app.js';
 
 const { PDFDocument, PDFTextField, PDFName } = window.PDFLib;
@@ -86,7 +86,7 @@ function fontsFor(pdf, field) {
 
 async function fontBytes(names) {
   for (const name of names) {
-    const m = await (async () => { const answer = waitFor((r) => r.type === 'font' && r.name === name); send('font', { name }); return answer; })();
+    const m = await ask('font', { name }, (r) => r.type === 'font' && r.name === name);
     if (m.url) return new Uint8Array(await (await fetch(m.url)).arrayBuffer());
   }
   return null;
@@ -318,7 +318,7 @@ on('aiEnd', (m) => {
 // ------------------------------------------------------------------ AI apps
 
 async function aiApps() {
-  const m = await (async () => { const answer = next('aiApps'); send('aiApps'); return answer; })();
+  const m = await ask('aiApps', {}, typed('aiApps'));
   $('#appsAllow').checked = m.allow;
   $('#claudeCode').value = m.claudeCode;
   $('#appsJson').value = m.json;
