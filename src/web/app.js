@@ -105,9 +105,19 @@ export async function show(doc) {
 
 export async function addDoc(doc) {
   doc.dirty = !!doc.made;
+  const before = state.shown;
   docs.push(doc);
   if (doc.dirty) setDirty();
-  await show(doc);
+  try {
+    await show(doc);
+  } catch (err) {
+    // A document that can't be shown was never opened: it leaves the list, and what was shown comes back.
+    docs.splice(docs.indexOf(doc), 1);
+    if (doc.dirty) setDirty();
+    if (before) show(before);
+    else { state.shown = null; $('#view').replaceChildren(); send('title'); listDocs(); }
+    throw err;
+  }
 }
 
 // ------------------------------------------------------------------ opening and making PDFs
@@ -129,6 +139,7 @@ function listRecent() {
 }
 
 $('#recent').onchange = (e) => {
+  $('#fileMenu').open = false;
   if (e.target.value) send('openPath', { path: e.target.value });
   e.target.value = '';
 };
@@ -196,7 +207,8 @@ export async function openFiles(files) {
         if (!f.converted) remember(f.path, f.name);
       }
     } catch (err) {
-      notice(`${f.name} could not be opened: ${err.message}`, 'error');
+      state.lastError = `${f.name} could not be opened: ${err.message}`;
+      notice(state.lastError, 'error');
     }
   }
 }
@@ -250,14 +262,27 @@ export async function save(doc, saveAs = false, path = null) {
 
 on('storeLimit', (m) => { showLicence(m, 'Saving needs a licence. ' + (m.reason || '')); });
 
+/** The names made unique as Windows compares them, so that no document overwrites another in one folder. */
+function uniqueNames(names) {
+  const taken = new Set();
+  return names.map((name) => {
+    let unique = name;
+    for (let n = 2; taken.has(unique.toLowerCase()); n++) unique = `${baseName(name)} (${n})${name.slice(baseName(name).length)}`;
+    taken.add(unique.toLowerCase());
+    return unique;
+  });
+}
+
 async function saveAll() {
   if (!docs.length) return;
-  const m = await ask('saveMany', { files: docs.map((d) => ({ name: d.name, data: base64(d.bytes) })) },
+  const names = uniqueNames(docs.map((d) => d.name));
+  const m = await ask('saveMany', { files: docs.map((d, i) => ({ name: names[i], data: base64(d.bytes) })) },
     (m) => m.type === 'savedMany' || (m.type === 'cancel' && m.purpose === 'saveMany'));
   if (m.type === 'savedMany') {
-    docs.forEach((d, i) => Object.assign(d, { path: m.paths[i], made: false, converted: false, dirty: false }));
+    docs.forEach((d, i) => Object.assign(d, { name: names[i], path: m.paths[i], made: false, converted: false, dirty: false }));
     notice(`Saved ${m.paths.length} files in ${m.folder}.`, '', 'saved');
     setDirty();
+    if (state.shown) send('title', { text: state.shown.name });
     listDocs();
   }
 }
@@ -437,6 +462,8 @@ const actions = {
 export { pdfjs, actions };
 
 document.addEventListener('click', (e) => {
+  // The File menu closes on any click but one that opens it or picks a recent file, as a menu does.
+  if (!e.target.closest('#fileMenu summary, #recent')) $('#fileMenu').open = false;
   // Outside addresses open in the browser, never in the window.
   const link = e.target.closest('a[href]');
   if (link) { e.preventDefault(); send('link', { url: link.href }); return; }

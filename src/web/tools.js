@@ -355,6 +355,7 @@ async function opened() {
   const m = await waitFor((r) => (r.type === 'files' || r.type === 'cancel') && r.purpose === 'main');
   if (m.type === 'cancel') return { error: state.lastError || 'It could not be opened.' };
   await state.opening;
+  if (state.lastError) return { error: state.lastError };
   return { opened: state.shown?.name, pages: (await pdfjs.getDocument({ data: state.shown.bytes.slice() }).promise).numPages };
 }
 
