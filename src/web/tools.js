@@ -48,8 +48,7 @@ async function spell() {
   form.fields.forEach((f, i) => {
     f.suggest.replaceChildren();
     const text = f.input.value;
-    // From the end, so the places of the earlier mistakes stay right as words are replaced.
-    for (const issue of [...m.results[i]].reverse()) {
+    for (const issue of m.results[i]) {
       const word = text.substr(issue.start, issue.length);
       const line = document.createElement('div');
       line.append(`“${word}”: `);
@@ -59,6 +58,8 @@ async function spell() {
         b.onclick = () => {
           const v = f.input.value;
           f.input.value = v.slice(0, issue.start) + s + v.slice(issue.start + issue.length);
+          // The mistakes after this one move by as much as the fix changed the text's length.
+          for (const later of m.results[i]) if (later.start > issue.start) later.start += s.length - issue.length;
           line.remove();
         };
         line.append(b);
@@ -92,6 +93,20 @@ async function fontBytes(names) {
   return null;
 }
 
+/**
+ * Embeds a font the window handed over. From a collection (.ttc) it is the face whose full name is
+ * the field's family and style, as the window's lookup matched them; pdf-lib embeds only a face.
+ */
+function embedFont(pdf, bytes, name) {
+  const faces = String.fromCharCode(...bytes.subarray(0, 4)) === 'ttcf' && window.fontkit.create(bytes).fonts;
+  if (!faces) return pdf.embedFont(bytes, { subset: true });
+  const [, family = '', style = ''] = name.split(':');
+  const want = (family + ({ bold: ' Bold', italic: ' Italic', bolditalic: ' Bold Italic' }[style] || '')).toLowerCase();
+  const face = faces.find((f) => [want, want + ' regular'].includes(f.fullName?.toLowerCase())) || faces[0];
+  pdf.registerFontkit({ create: (data) => window.fontkit.create(data, face.postscriptName) });
+  return pdf.embedFont(bytes, { subset: true }).finally(() => pdf.registerFontkit(window.fontkit));
+}
+
 async function applyFields() {
   if (!form) return;
   const { doc, pdf } = form;
@@ -102,7 +117,7 @@ async function applyFields() {
     try {
       field.setText(input.value);
       const names = fontsFor(pdf, field);
-      embedded[names[0]] ??= await fontBytes(names).then((b) => (b ? pdf.embedFont(b, { subset: true }) : null));
+      embedded[names[0]] ??= await fontBytes(names).then((b) => (b ? embedFont(pdf, b, names[0]) : null));
       if (embedded[names[0]]) field.updateAppearances(embedded[names[0]]);
     } catch (err) {
       notice(`${field.getName()}: ${err.message}`, 'error');
@@ -193,7 +208,7 @@ on('sigList', (m) => {
   }
 });
 
-on('sigCreated', (m) => { chosen = m.ident.thumb; send('sigList'); $('#pfxArea').hidden = true; });
+on('sigCreated', (m) => { chosen = m.ident.thumb; send('sigList'); $('#pfxArea').hidden = true; $('#sigMessage').textContent = ''; });
 on('error', (m) => { if (['sigCreate', 'sigPfxOpen', 'sigList'].includes(m.cmd)) $('#sigMessage').textContent = m.message; });
 on('files', (m) => {
   if (m.purpose !== 'pfx') return;
@@ -383,7 +398,12 @@ const tools = {
   },
 };
 
-on('agent', async (m) => {
+// The calls are carried out one after another, in the order they come: a waiting open_file or
+// web_page_to_pdf takes the next document the window opens.
+let agentCalls = Promise.resolve();
+on('agent', (m) => { agentCalls = agentCalls.then(() => agentCall(m)); });
+
+async function agentCall(m) {
   const working = notice(`${m.from} is working with Eldano PDF (${m.tool}).`, '', 'agent-' + m.id);
   let result;
   try {
@@ -393,7 +413,7 @@ on('agent', async (m) => {
   }
   working.remove();
   send('agentResult', { id: m.id, result });
-});
+}
 
 // ------------------------------------------------------------------ the buttons
 
