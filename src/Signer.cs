@@ -515,7 +515,8 @@ internal static class Signer
     private static bool OnlySignaturesAdded(PdfXref x, object? now, object? then, int view)
     {
         if (x.Canon(now) == x.Canon(then)) return true;
-        if (now is List<object> a && then is List<object> b)
+        // An array the signed revision did not have yet counts as an empty one.
+        if (now is List<object> a && (then ?? new List<object>()) is List<object> b)
         {
             var had = b.Select(x.Canon).ToHashSet();
             var has = a.Select(x.Canon).ToList();

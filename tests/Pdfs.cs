@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 namespace VelocityPDF.Tests;
@@ -27,6 +29,27 @@ static class Pdfs
     }
 
     public static byte[] Classic() => Encoding.Latin1.GetBytes(Revision(Head, Pages, "<< /Size 4 /Root 1 0 R >>"));
+
+    /// <summary>Two pages, signed by another program with its widget on page 2; page 1 has no Annots.</summary>
+    public static byte[] SignedOnPage2(X509Certificate2 cert)
+    {
+        string text = Revision(Head,
+        [
+            (1, "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [5 0 R] /SigFlags 3 >> >>"),
+            (2, "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>"),
+            Pages[2],
+            (4, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [5 0 R] >>"),
+            (5, "<< /FT /Sig /Type /Annot /Subtype /Widget /T (Elsewhere) /F 132 /Rect [0 0 0 0] /P 4 0 R /V 6 0 R >>"),
+            (6, "<< /Type /Sig /Filter /Adobe.PPKLite /SubFilter /adbe.pkcs7.detached " +
+                $"/ByteRange [0 1111111111 2222222222 3333333333] /Contents <{new string('0', 8192)}> >>"),
+        ], "<< /Size 7 /Root 1 0 R >>");
+        int hole = text.IndexOf("/Contents <") + 10, after = text.IndexOf('>', hole) + 1;
+        text = text.Replace("[0 1111111111 2222222222 3333333333]", $"[0 {hole} {after} {text.Length - after}]".PadRight(36));
+        var cms = new SignedCms(new ContentInfo(Encoding.Latin1.GetBytes(text[..hole] + text[after..])), detached: true);
+        cms.ComputeSignature(new CmsSigner(cert));
+        string hex = Convert.ToHexString(cms.Encode());
+        return Encoding.Latin1.GetBytes(text[..(hole + 1)] + hex + text[(hole + 1 + hex.Length)..]);
+    }
 
     static byte[] Flate(byte[] data)
     {

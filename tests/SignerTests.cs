@@ -106,6 +106,23 @@ public class SignerTests(PkiFixture pki) : IClassFixture<PkiFixture>
     }
 
     [Fact]
+    public void SigningHereOnAPageWithoutAnnotsLeavesAnEarlierSignatureUnchanged()
+    {
+        byte[] signed = Signer.Sign(Pdfs.SignedOnPage2(pki.Cert("good")), SelfSigned(), null!, false).Pdf;
+        JsonNode First(byte[] pdf) => Signer.Verify(pdf, null).Single(s => (string?)s!["field"] == "Elsewhere")!;
+        var v = First(signed);
+        Assert.Equal((true, true), ((bool)v["intact"]!, (bool)v["wholeDocument"]!));
+        Assert.Empty(v["changedAfter"]!.AsArray());
+
+        // A note put on page 1 after that is a change all the same.
+        string text = Encoding.Latin1.GetString(signed);
+        string prev = text[(text.LastIndexOf("startxref") + 10)..].Split('\n')[0];
+        string noted = Pdfs.Revision(text, [(3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [7 0 R 9 0 R] >>"),
+            (9, "<< /Type /Annot /Subtype /Text /Rect [0 0 20 20] /Contents (Note) >>")], $"<< /Size 10 /Root 1 0 R /Prev {prev} >>");
+        Assert.Equal("object 3 (Page)", (string?)Assert.Single(First(Encoding.Latin1.GetBytes(noted))["changedAfter"]!.AsArray()));
+    }
+
+    [Fact]
     public void ATimeStampAuthorityThatIsntThereIsOffline()
     {
         Assert.Throws<NetworkException>(() =>
