@@ -3,7 +3,8 @@
 // scenario drives one of the window's test hooks and checks its replies against what the host's
 // code says they must be; at the end the run's result goes to the window as "selftest", which
 // writes it to selftest.json.
-import { send, ask, byId, waitFor, base64, state, pdfjs } from './app.js';
+import { send, ask, byId, typed, waitFor, base64, state, pdfjs, addDoc, save } from './app.js';
+import { fontBytes } from './tools.js';
 
 const { PDFDocument } = window.PDFLib;
 
@@ -12,6 +13,12 @@ function within(promise, ms, what) {
   let timer;
   return Promise.race([promise, new Promise((_, no) => { timer = setTimeout(() => no(new Error(`no answer to ${what}`)), ms); })])
     .finally(() => clearTimeout(timer));
+}
+
+/** Whether fits() comes true within that time, for what the window does after it has answered. */
+async function soon(fits, ms = 5000) {
+  for (const end = Date.now() + ms; !fits() && Date.now() < end;) await new Promise((r) => setTimeout(r, 50));
+  return fits();
 }
 
 const hook = (cmd, fields = {}, ms = 60000) => within(ask(cmd, fields, byId(cmd)), ms, `${cmd} ${fields.action || ''}`.trim());
@@ -47,24 +54,93 @@ const scenarios = [
   }],
 
   ['shop', async (check) => {
-    const day = 86400;
-    const setup = await hook('testshop', { action: 'setup', now: 1790000000 });
+    const day = 86400, t0 = 1790000000;
+    const shop = (action, fields = {}) => hook('testshop', { action, ...fields });
+    const setup = await shop('setup', { now: t0 });
     check(setup.state.mode === 'trial' && setup.state.daysLeft === 30 && setup.state.canSave, 'a fresh trial saves');
-    const { key } = await hook('testshop', { action: 'key' });
-    const activated = await hook('testshop', { action: 'activate', key });
-    check(activated.ok && activated.state.mode === 'licensed', 'the key activates');
+
+    // The trial's start is kept in the file and in the registry: losing either, or a file that
+    // can't be written, does not start it again.
+    await shop('clock', { now: t0 + 10 * day });
+    for (const lost of [{ deleteFolder: true }, { deleteReg: true }, { deleteFolder: true, blockFile: true }]) {
+      const r = await shop('restart', lost);
+      check(r.state.mode === 'trial' && r.state.daysLeft === 20 && r.fileIsFolder === !!lost.blockFile,
+        `a restart with ${Object.keys(lost).join(', ')}: ${r.state.mode}, ${r.state.daysLeft} days`);
+    }
+    await shop('restart', { deleteFolder: true });
+
+    // A key reads back as it was made, and the program's real keys refuse a test key.
+    const { key } = await shop('key', { plan: 1, pcs: 3, expiresDays: 40 });
+    const { info, realKeysAccept } = await shop('decode', { key });
+    check(info?.product === 2 && info.plan === 'Monthly' && info.pcs === 3 && info.serial === '80000001' && !realKeysAccept,
+      'the key reads back: ' + JSON.stringify(info));
+    const dm = await shop('decode', { key: (await shop('key', { product: 1 })).key });
+    check(/^This is a Velocity Download Manager key/.test(dm.error || '') && !dm.realKeysAccept, 'a Download Manager key: ' + dm.error);
+
+    // Answers that were not made for this activation are refused, and so is a revoked licence.
+    for (const mode of ['otherPc', 'dmToken', 'vat1', 'wrongNonce', 'revoked']) {
+      await shop('server', { mode });
+      const r = await shop('activate', { key });
+      check(!r.ok && !r.state.hasKey && (mode === 'revoked' ? /switched off/ : /^The activation server's answer could not be checked/)
+        .test(r.error || ''), `${mode}: ${r.error}`);
+    }
+    await shop('server', { mode: 'online' });
+    const activated = await shop('activate', { key });
+    const s = activated.state;
+    check(activated.ok && s.mode === 'licensed' && s.canSave && s.plan === 'Monthly' && s.pcs === 3 && s.keyDaysLeft === 40 &&
+      s.expires === info.expires && s.autoRenew, 'the key activates: ' + JSON.stringify(s));
     check(activated.lastBody?.action === 'activate' && !!activated.lastBody.nonce, 'activation asks with a nonce');
-    await hook('testshop', { action: 'server', mode: 'offline' });
-    await hook('testshop', { action: 'clock', now: 1790000000 + 22 * day });
-    const locked = await hook('testshop', { action: 'recheck', force: true });
+
+    // The server hands a renewed key back with a check, or with the renewal once the key is
+    // about to end.
+    const { key: longer } = await shop('key', { plan: 1, pcs: 3, expiresDays: 70 });
+    const { key: renewed } = await shop('key', { plan: 1, pcs: 3, expiresDays: 100 });
+    await shop('serverKey', { key: longer, on: 'check' });
+    const checked = await shop('checkAgain');
+    check(checked.state.expires === (await shop('decode', { key: longer })).info.expires, 'a check takes the renewed key');
+
+    await shop('server', { mode: 'offline' });
+    await shop('clock', { now: t0 + 32 * day });
+    const locked = await shop('recheck', { force: true });
     check(locked.state.mode === 'locked' && !locked.state.canSave &&
       /^Eldano PDF couldn't reach the activation server/.test(locked.state.reason || ''), 'offline past the token\'s days locks');
-    await hook('testshop', { action: 'server', mode: 'online' });
-    const released = await hook('testshop', { action: 'release' });
-    check(released.ok && !released.state.hasKey && released.state.mode === 'trial', 'the key is released');
-    const buy = await hook('testshop', { action: 'buy' });
+
+    await shop('server', { mode: 'online' });
+    await shop('serverKey', { key: renewed, on: 'renew' });
+    await shop('clock', { now: t0 + 76 * day });
+    const renewal = await shop('checkAgain');
+    check(renewal.state.mode === 'licensed' && renewal.lastBody?.action === 'renew' &&
+      renewal.state.expires === (await shop('decode', { key: renewed })).info.expires, 'a key about to end is renewed');
+    await shop('serverKey', {});
+
+    // A clock set back is named as such after a restart, in the words the window has for it,
+    // which send the user to a button the page has.
+    await shop('clock', { now: t0 + 73 * day });
+    const behind = await shop('restart');
+    const texts = await shop('clockMessages');
+    check(behind.state.mode === 'locked' && behind.state.reason === texts.clockWrong, 'a clock 3 days behind: ' + behind.state.reason);
+    const again = document.querySelector('#licenceDlg [data-do=recheck]')?.textContent;
+    check(!!document.querySelector('#fileMenu [data-do=licence]') &&
+      [texts.clockWrong, texts.clockSsl].every((t) => t.endsWith(`click ${again} in File > Licence.`)), 'the clock messages name the page\'s own button');
+
+    await shop('clock', { now: t0 + 76 * day });
+    await shop('server', { mode: 'releaseLimit' });
+    const kept = await shop('release');
+    check(!kept.ok && /removed from 3 PCs/.test(kept.error || '') && kept.state.hasKey, 'a release the server limits keeps the key');
+    await shop('server', { mode: 'online' });
+    const released = await shop('release');
+    check(released.ok && !released.state.hasKey && released.state.mode === 'trialEnded', 'the key is released, after the trial');
+
+    const limit = within(waitFor((m) => m.type === 'storeLimit'), 30000, 'storeLimit');
+    const refused = await saveAt(released.testPath, await smallPdf());
+    check(refused.type === 'cancel' && (await limit).mode === 'trialEnded', 'a save after the trial is refused');
+    const { offscreen, testPathExists } = await shop('offscreen');
+    check(!testPathExists, 'the refused save wrote nothing');
+    check(offscreen.mode === 'locked' && !offscreen.canSave && offscreen.testWindow && !offscreen.retry, 'an off-screen window never saves');
+
+    const buy = await shop('buy');
     check(/^https:\/\/eldano\.com\/pricing/.test(buy.url || ''), 'buy points at the shop');
-    check((await hook('testshop', { action: 'teardown' })).state.mode === 'unpackaged', 'teardown');
+    check((await shop('teardown')).state.mode === 'unpackaged', 'teardown');
   }],
 
   ['update', async (check) => {
@@ -127,30 +203,58 @@ const scenarios = [
     const { seen } = await hook('testsave', { action: 'seen' });
     check(seen?.fileName === 'selftest.pdf' && seen.filter === 'PDF document (*.pdf)|*.pdf', 'the dialog offered the name and filter');
     const info = await hook('testsave', { action: 'info', path: saved });
-    check(info.exists && info.pdf && !info.tmpLeft, 'a PDF is there, and no scratch file');
+    check(info.exists && info.pdf && !info.tmpLeft && !info.readOnly, 'a PDF is there, and no scratch file');
     await hook('testsave', { action: 'readonly', path: saved });
     const ro = await saveAt(saved, data);
     check(ro.type === 'saveFailed' && ro.reason === 'readonly', 'read-only: ' + (ro.reason || ro.type));
+    const left = await hook('testsave', { action: 'info', path: saved });
+    check(left.readOnly && left.size === info.size && !left.tmpLeft, 'the read-only file is left as it was');
     check((await saveAt(locked, data)).type === 'saved', 'a second file');
     await hook('testsave', { action: 'lock', path: locked });
     const lk = await saveAt(locked, data);
     check(lk.type === 'saveFailed' && lk.reason === 'locked', 'locked: ' + (lk.reason || lk.type));
     await hook('testsave', { action: 'unlock' });
+    // The page's own save: a document not yet saved marks the window dirty, and saving it clears that.
+    const doc = { name: 'dirty.pdf', bytes: data, made: true };
+    await addDoc(doc);
+    check((await hook('testsave', { action: 'info', path: saved })).hostDirty, 'an unsaved document marks the window dirty');
+    await hook('testsave', { action: 'dialog', answers: [`${dir}\\dirty.pdf`] });
+    check((await save(doc)).type === 'saved' && !(await hook('testsave', { action: 'info', path: saved })).hostDirty,
+      'saving it clears the mark');
     await hook('testsave', { action: 'cleanup' });
   }],
 
   ['view', async (check) => {
-    const { fit } = await hook('testview', { action: 'fit', areas: [[1280, 720], [1920, 1040]] });
+    const fitted = await hook('testview', { action: 'fit', areas: [[1280, 720], [1920, 1040]] });
+    const { fit } = fitted;
     check(fit[0].w === 1280 && fit[0].h === 720 && fit[0].max && fit[1].w === 1360 && fit[1].h === 880 && !fit[1].max, 'the window fits the screen');
+    // The minimums never pass the size the window was fitted to, or WPF would undo the fit.
+    check(fitted.minWidth <= Math.min(1360, screen.availWidth) && fitted.minHeight <= Math.min(880, screen.availHeight),
+      `minimums: ${fitted.minWidth} x ${fitted.minHeight}`);
     const names = await hook('testview', { action: 'names' });
     check(names.title === 'Eldano PDF' && names.product === 'Eldano PDF' && names.fileTitle === 'Eldano PDF', `names: ${names.title}, ${names.product}, ${names.fileTitle}`);
+    check(names.exe === 'VelocityPDF.exe', 'exe: ' + names.exe);
+    // Velocity on its own is left only in the name Windows knows the program by, and in the search's own pattern.
+    const { registeredName } = await within(ask('defaultApp', {}, byId('defaultApp')), 30000, 'defaultApp');
+    check(names.oldName.every((h) => h.includes(registeredName) || h.includes('Velocity(?!')), 'oldName: ' + names.oldName.join(' | '));
     const alt = await hook('testview', { action: 'altmenu' });
     check(alt.plainAlt && !alt.altSpace && !alt.otherCommand && alt.hooked, 'only a lone Alt is swallowed');
     const s = await hook('testview', { action: 'stream' });
     check(s.length === 5000 && s.read === 5000 && s.heldAtStart && s.heldAfterSeekEnd && s.freeAfterEnd && s.reopened &&
       s.freeAgain && s.freeAfterChange && s.changed !== 'no error' && s.touched !== 'no error' && s.openLeft === 0, 'stream: ' + JSON.stringify(s));
+    const before = [innerWidth, innerHeight];
     await hook('testview', { action: 'size', width: 800, height: 600, zoom: 1 });
+    check(await soon(() => innerWidth === 800 && innerHeight === 600), `size: the page is ${innerWidth} x ${innerHeight}`);
     await hook('testview', { action: 'reset' });
+    check(await soon(() => innerWidth === before[0] && innerHeight === before[1]), `reset: the page is ${innerWidth} x ${innerHeight}`);
+  }],
+
+  ['font', async (check) => {
+    // A font the window fails to find answers with no address, and the page goes on to the next name.
+    const failed = await within(ask('font', { name: 'test:fail' }, (r) => r.type === 'font' && r.name === 'test:fail'), 30000, 'font');
+    check(failed.url === null, 'test:fail: ' + failed.url);
+    const bytes = await fontBytes(['test:fail', 'sans']);
+    check(!!bytes && [0x00010000, 0x74727565].includes(new DataView(bytes.buffer).getUint32(0)), 'the page falls back to sans');
   }],
 
   ['shot', async (check) => {
@@ -174,12 +278,20 @@ const scenarios = [
 
   ['files', async (check) => {
     // Each hook opens what its variable names, or says cancel; testinput says nothing when unset.
+    // testconvert says first how many files it will convert.
     for (const cmd of ['testinput', 'testdir', 'testvoice', 'testconvert']) {
       const answer = within(waitFor((m) => (m.type === 'files' || m.type === 'cancel') && m.purpose === cmd),
         cmd === 'testconvert' ? 600000 : cmd === 'testinput' ? 3000 : 30000, cmd).catch(() => null);
+      const convertInfo = cmd === 'testconvert' && within(waitFor(typed('testconvertInfo')), 30000, 'testconvertInfo').catch(() => null);
       send(cmd);
       const m = await answer;
       if (!m) { check(cmd === 'testinput', cmd + ' did not answer'); continue; }
+      if (convertInfo) {
+        const info = await convertInfo;
+        results.skipped = info?.skipped;
+        check(info && (m.files?.length ?? 0) >= info.expected, `testconvert: ${m.files?.length ?? 0} of ${info?.expected} files converted`);
+      }
+      if (m.type === 'cancel' && (cmd === 'testdir' || cmd === 'testvoice')) results.notes.push(`${cmd}: nothing to open; its variable is unset or names nothing there`);
       for (const f of m.files || []) {
         const bytes = new Uint8Array(await (await fetch(f.url)).arrayBuffer());
         check(bytes.length === f.size, `${cmd}: ${f.name} arrived whole`);
@@ -187,6 +299,14 @@ const scenarios = [
           const ok = await pdfjs.getDocument({ data: bytes }).promise.then(() => true, () => false);
           check(ok, `${cmd}: ${f.name} opens`);
         }
+        if (cmd !== 'testvoice') continue;
+        // An offline transcription test: the recording is turned into text as voice typing does it.
+        if (!(await within(ask('voiceStatus', {}, typed('voiceStatus')), 30000, 'voiceStatus')).ready) {
+          results.notes.push('testvoice: voice typing is not set up, so the recording was not transcribed');
+          continue;
+        }
+        const heard = await within(ask('transcribe', { data: base64(bytes), lang: 'auto' }, byId('transcribed')), 200000, 'transcribe');
+        check(!heard.error && !!heard.text, `testvoice: ${heard.error || 'no text came back'}`);
       }
     }
     const result = { passed: results.passed.slice(), failed: results.failed.slice(), shown: state.shown?.name ?? null };
@@ -194,9 +314,10 @@ const scenarios = [
   }],
 ];
 
-const results = { passed: [], failed: [] };
+const results = { passed: [], failed: [], notes: [] };
 
 window.__selfTest = async (only) => {
+  if (only && !scenarios.some(([name]) => name === only)) results.failed.push({ name: only, reasons: ['there is no such scenario'] });
   for (const [name, run] of scenarios) {
     if (only && only !== name) continue;
     const reasons = [];
@@ -208,5 +329,5 @@ window.__selfTest = async (only) => {
     if (reasons.length) results.failed.push({ name, reasons });
     else results.passed.push(name);
   }
-  send('selftest', { result: { ok: results.failed.length === 0, ...results } });
+  send('selftest', { result: { ok: results.failed.length === 0 && results.passed.length > 0, ...results } });
 };

@@ -85,7 +85,7 @@ function fontsFor(pdf, field) {
   return /^(Helvetica|Times|Courier|Helv|Zapf|Symbol)/i.test(family) ? [alias] : [`family:${family}:${style}`, alias];
 }
 
-async function fontBytes(names) {
+export async function fontBytes(names) {
   for (const name of names) {
     const m = await ask('font', { name }, (r) => r.type === 'font' && r.name === name);
     if (m.url) return new Uint8Array(await (await fetch(m.url)).arrayBuffer());
