@@ -28,6 +28,14 @@ static class Pdfs
         return sb.Append($"trailer\n{trailer}\nstartxref\n{xref}\n%%EOF\n").ToString();
     }
 
+    /// <summary>A later revision of the file with these objects, its trailer pointing back to the newest section.</summary>
+    public static byte[] Update(byte[] pdf, (int N, string Body)[] objects, int size)
+    {
+        string text = Encoding.Latin1.GetString(pdf);
+        string prev = text[(text.LastIndexOf("startxref") + 10)..].Split('\n')[0];
+        return Encoding.Latin1.GetBytes(Revision(text, objects, $"<< /Size {size} /Root 1 0 R /Prev {prev} >>"));
+    }
+
     public static byte[] Classic() => Encoding.Latin1.GetBytes(Revision(Head, Pages, "<< /Size 4 /Root 1 0 R >>"));
 
     /// <summary>Two pages, signed by another program with its widget on page 2; page 1 has no Annots.</summary>

@@ -96,11 +96,7 @@ public class SignerTests(PkiFixture pki) : IClassFixture<PkiFixture>
         altered[Encoding.Latin1.GetString(signed).IndexOf("612")] = (byte)'7';
         Assert.False((bool)Only(altered)["intact"]!);
 
-        string text = Encoding.Latin1.GetString(signed);
-        string prev = text[(text.LastIndexOf("startxref") + 10)..].Split('\n')[0];
-        string turned = Pdfs.Revision(text, [(3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Rotate 90 >>")],
-            $"<< /Size 6 /Root 1 0 R /Prev {prev} >>");
-        var v = Only(Encoding.Latin1.GetBytes(turned));
+        var v = Only(Pdfs.Update(signed, [(3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Rotate 90 >>")], 6));
         Assert.True((bool)v["intact"]!);
         Assert.Equal("object 3 (Page)", (string?)Assert.Single(v["changedAfter"]!.AsArray()));
     }
@@ -115,11 +111,9 @@ public class SignerTests(PkiFixture pki) : IClassFixture<PkiFixture>
         Assert.Empty(v["changedAfter"]!.AsArray());
 
         // A note put on page 1 after that is a change all the same.
-        string text = Encoding.Latin1.GetString(signed);
-        string prev = text[(text.LastIndexOf("startxref") + 10)..].Split('\n')[0];
-        string noted = Pdfs.Revision(text, [(3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [7 0 R 9 0 R] >>"),
-            (9, "<< /Type /Annot /Subtype /Text /Rect [0 0 20 20] /Contents (Note) >>")], $"<< /Size 10 /Root 1 0 R /Prev {prev} >>");
-        Assert.Equal("object 3 (Page)", (string?)Assert.Single(First(Encoding.Latin1.GetBytes(noted))["changedAfter"]!.AsArray()));
+        byte[] noted = Pdfs.Update(signed, [(3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [7 0 R 9 0 R] >>"),
+            (9, "<< /Type /Annot /Subtype /Text /Rect [0 0 20 20] /Contents (Note) >>")], 10);
+        Assert.Equal("object 3 (Page)", (string?)Assert.Single(First(noted)["changedAfter"]!.AsArray()));
     }
 
     [Fact]
