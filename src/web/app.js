@@ -111,13 +111,18 @@ export async function addDoc(doc) {
   try {
     await show(doc);
   } catch (err) {
-    // A document that can't be shown was never opened: it leaves the list, and what was shown comes back.
-    docs.splice(docs.indexOf(doc), 1);
-    if (doc.dirty) setDirty();
-    if (before) show(before);
-    else { state.shown = null; $('#view').replaceChildren(); send('title'); listDocs(); }
+    // A document that can't be shown was never opened.
+    dropDoc(doc, before);
     throw err;
   }
+}
+
+// A document leaves the list, and what was shown before it comes back.
+export function dropDoc(doc, before) {
+  docs.splice(docs.indexOf(doc), 1);
+  if (doc.dirty) setDirty();
+  if (before) return show(before);
+  state.shown = null; $('#view').replaceChildren(); send('title'); listDocs();
 }
 
 // ------------------------------------------------------------------ opening and making PDFs

@@ -3,7 +3,7 @@
 // scenario drives one of the window's test hooks and checks its replies against what the host's
 // code says they must be; at the end the run's result goes to the window as "selftest", which
 // writes it to selftest.json.
-import { send, ask, byId, typed, waitFor, base64, state, pdfjs, addDoc, save } from './app.js';
+import { send, ask, byId, typed, waitFor, base64, state, pdfjs, addDoc, save, dropDoc } from './app.js';
 import { fontBytes } from './tools.js';
 
 const { PDFDocument } = window.PDFLib;
@@ -215,12 +215,14 @@ const scenarios = [
     check(lk.type === 'saveFailed' && lk.reason === 'locked', 'locked: ' + (lk.reason || lk.type));
     await hook('testsave', { action: 'unlock' });
     // The page's own save: a document not yet saved marks the window dirty, and saving it clears that.
-    const doc = { name: 'dirty.pdf', bytes: data, made: true };
+    const doc = { name: 'dirty.pdf', bytes: data, made: true }, before = state.shown;
     await addDoc(doc);
     check((await hook('testsave', { action: 'info', path: saved })).hostDirty, 'an unsaved document marks the window dirty');
     await hook('testsave', { action: 'dialog', answers: [`${dir}\\dirty.pdf`] });
     check((await save(doc)).type === 'saved' && !(await hook('testsave', { action: 'info', path: saved })).hostDirty,
       'saving it clears the mark');
+    // The page is left as it was found, so later scenarios see the window's own title.
+    await dropDoc(doc, before);
     await hook('testsave', { action: 'cleanup' });
   }],
 
