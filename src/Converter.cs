@@ -80,7 +80,7 @@ internal static class Converter
     /// Starts one of the Office applications and remembers every process it started, so closing
     /// can only ever close these and never one the user has running their own documents in.
     /// </summary>
-    private static dynamic Start(string progId, string process, out bool startedByUs)
+    private static dynamic Start(string progId, string process, out bool startedByUs, out List<int> started)
     {
         var type = Type.GetTypeFromProgID(progId);
         // This exception is the "not installed" signal that the second catch in FileToPdf turns
@@ -92,7 +92,7 @@ internal static class Converter
         // neither hidden, quit nor killed.
         var before = Process.GetProcessesByName(process).Select(p => p.Id).ToHashSet();
         dynamic app = Activator.CreateInstance(type)!;
-        var started = Process.GetProcessesByName(process).Where(p => !before.Contains(p.Id)).Select(p => p.Id).ToList();
+        started = Process.GetProcessesByName(process).Where(p => !before.Contains(p.Id)).Select(p => p.Id).ToList();
         startedByUs = started.Count > 0;
         // Locked because each conversion runs on its own STA thread and several may run at once.
         lock (Ours) foreach (var id in started) Ours.Add(id);
@@ -100,15 +100,16 @@ internal static class Converter
     }
 
     /// <summary>
-    /// Closes every Office process the converter started and gave up on, and removes it from the
-    /// record rather than leaving a dead PID there to throw on the next conversion.
+    /// Closes the Office processes this conversion started and gave up on, and removes them from
+    /// the record rather than leaving a dead PID there to throw on the next conversion. Another
+    /// conversion's processes are left to it, as they may still be working.
     /// </summary>
-    private static void EnsureClosed(string process)
+    private static void EnsureClosed(string process, List<int> started)
     {
         List<int> ids;
         // This is a copy taken under the lock, so other threads are not blocked through waits of
         // up to 10 seconds each, and removals don't disturb the loop.
-        lock (Ours) ids = Ours.ToList();
+        lock (Ours) ids = Ours.Where(started.Contains).ToList();
         foreach (var id in ids)
         {
             try
@@ -126,7 +127,7 @@ internal static class Converter
 
     private static void WordToPdf(string input, string output)
     {
-        dynamic app = Start("Word.Application", "WINWORD", out var startedByUs);
+        dynamic app = Start("Word.Application", "WINWORD", out var startedByUs, out var started);
         dynamic? doc = null;
         dynamic? was = null;
         try
@@ -149,13 +150,13 @@ internal static class Converter
             // References are released before EnsureClosed so the wait is not spent on a process
             // our own COM references keep alive.
             Release(doc); Release(app);
-            if (startedByUs) EnsureClosed("WINWORD");
+            if (startedByUs) EnsureClosed("WINWORD", started);
         }
     }
 
     private static void ExcelToPdf(string input, string output)
     {
-        dynamic app = Start("Excel.Application", "EXCEL", out var startedByUs);
+        dynamic app = Start("Excel.Application", "EXCEL", out var startedByUs, out var started);
         dynamic? book = null;
         dynamic? was = null;
         try
@@ -172,13 +173,13 @@ internal static class Converter
             if (!startedByUs && was is not null) try { app.DisplayAlerts = was; } catch { }
             if (startedByUs) try { app.Quit(); } catch { }
             Release(book); Release(app);
-            if (startedByUs) EnsureClosed("EXCEL");
+            if (startedByUs) EnsureClosed("EXCEL", started);
         }
     }
 
     private static void SlidesToPdf(string input, string output)
     {
-        dynamic app = Start("PowerPoint.Application", "POWERPNT", out var startedByUs);
+        dynamic app = Start("PowerPoint.Application", "POWERPNT", out var startedByUs, out var started);
         dynamic? pres = null;
         try
         {
@@ -191,7 +192,7 @@ internal static class Converter
             try { pres?.Close(); } catch { }
             if (startedByUs) try { app.Quit(); } catch { }
             Release(pres); Release(app);
-            if (startedByUs) EnsureClosed("POWERPNT");
+            if (startedByUs) EnsureClosed("POWERPNT", started);
         }
     }
 

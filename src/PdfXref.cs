@@ -144,6 +144,9 @@ internal sealed class PdfXref
         // The key includes the view, because the same number may stand for a different object in
         // an older revision.
         if (_cache.TryGetValue((n, view), out object? c)) return c;
+        // Marked as null while it is read, so an object that leads back to itself (a packed entry
+        // naming its own object stream, or Lengths that refer to each other) reads as null there.
+        _cache[(n, view)] = null;
         object? result = null;
         for (int i = view; i < Chain.Count; i++)
             if (Chain[i].Rows.TryGetValue(n, out (int kind, long a, int b) r))
@@ -168,13 +171,14 @@ internal sealed class PdfXref
 
     /// <summary>
     /// Where in the file an object's body is, as of the given section; for an object inside an
-    /// object stream, where that stream is; -1 where it is free or not listed.
+    /// object stream, where that stream is; -1 where it is free or not listed. An object stream is
+    /// never packed itself, so packed gives -1 for one that is listed as packed.
     /// </summary>
-    public long PlaceOf(int n, int view = 0)
+    public long PlaceOf(int n, int view = 0, bool packed = false)
     {
         for (int i = view; i < Chain.Count; i++)
             if (Chain[i].Rows.TryGetValue(n, out (int kind, long a, int b) r))
-                return r.kind == 1 ? r.a : r.kind == 2 ? PlaceOf((int)r.a, i) : -1;
+                return r.kind == 1 ? r.a : r.kind == 2 && !packed ? PlaceOf((int)r.a, i, true) : -1;
         return -1;
     }
 
@@ -213,7 +217,7 @@ internal sealed class PdfXref
         int p = at + 9;
         long from;
         try { from = (long)Number(_t, ref p); }
-        catch (FormatException) { return -1; }
+        catch (Exception e) when (e is FormatException or OverflowException) { return -1; }
         // -1 where no section of the chain was read from that offset.
         return Chain.FindIndex(s => s.At == from);
     }

@@ -14,14 +14,16 @@ internal static class Print
         var arr = new JsonArray();
         string def = "";
         // With no default printer, "def" stays empty.
-        try { def = LocalPrintServer.GetDefaultPrintQueue().FullName; } catch { }
+        try { using var dq = LocalPrintServer.GetDefaultPrintQueue(); def = dq.FullName; } catch { }
         // If enumeration fails partway, the printers already collected are still returned.
         try
         {
             using var server = new LocalPrintServer();
             // Local printers and network printer connections.
-            foreach (var q in server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections }))
+            using var queues = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections });
+            foreach (var q in queues)
             {
+                using var _ = q;
                 var o = new JsonObject { ["name"] = q.FullName };
                 // If capabilities cannot be read, the printer is still listed with only its name.
                 try

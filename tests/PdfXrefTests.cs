@@ -40,6 +40,22 @@ public class PdfXrefTests
     }
 
     [Fact]
+    public void ADamagedFileThatLeadsBackToItselfReadsAsNothing()
+    {
+        // Object 1 is packed in stream 2 and object 2 in stream 1; object 3 is the table itself.
+        string rows = "\0\0\0" + "\u0002\u0002\0" + "\u0002\u0001\0" + "\u0001\u0009\0";
+        var x = Read(Head + $"3 0 obj\n<< /Type /XRef /Size 4 /W [1 1 1] /Length 12 >>\nstream\n{rows}\n" +
+            "endstream\nendobj\nstartxref\n9\n%%EOF\n");
+        Assert.Null(x.Error);
+        Assert.Equal((null, null, -1L), (x.Get(1), x.Get(2), x.PlaceOf(1)));
+
+        // Two streams whose lengths are each other: each runs to its endstream.
+        x = Read(Revision(Head, [(1, "<< /Length 2 0 R >>\nstream\nabc\nendstream"),
+            (2, "<< /Length 1 0 R >>\nstream\nxyz\nendstream")], "<< /Size 3 >>"));
+        Assert.Equal("abc", Encoding.Latin1.GetString(x.Decode(x.Get(1) as PdfXref.Stream)!));
+    }
+
+    [Fact]
     public void AnIncrementalUpdateKeepsTheEarlierRevisionInView()
     {
         string first = Revision(Head, Pages, "<< /Size 4 /Root 1 0 R >>");
