@@ -463,7 +463,7 @@ public partial class MainWindow : Window
     /// Closing the program ends the listener, so a second copy does not find the
     /// port still taken by the one that is going away.
     /// </summary>
-    void StopAgentPipe(object @sender, EventArgs e) => _agentPipe?.Stop();
+    void StopAgentPipe(object sender, EventArgs e) => _agentPipe?.Stop();
 
     /// <summary>
     /// One call from an AI app: refused unless AI apps are allowed, otherwise handed
@@ -967,10 +967,10 @@ public partial class MainWindow : Window
                 {
                     // A given input file, handed to the page as is.
                     if (!_selfTest) break;
-                    string pth = Environment.GetEnvironmentVariable("VELOCITYPDF_TESTIN");
+                    string path = Environment.GetEnvironmentVariable("VELOCITYPDF_TESTIN");
                     // With no such file, nothing is sent back at all.
-                    if (!File.Exists(pth)) break;
-                    SendFiles("testinput", [pth]);
+                    if (!File.Exists(path)) break;
+                    SendFiles("testinput", [path]);
                     break;
                 }
                 case "viewdone":
@@ -2049,15 +2049,15 @@ public partial class MainWindow : Window
             // Example: "family:Arial:bold" gives family "Arial" and style "bold". A family name
             // containing ':' would be cut at that character.
             var part = name.Split(':');
-            string family = FindInstalledFont(part[1], part.Length > 2 ? part[2] : "");
-            if (family == null)
+            string file = FindInstalledFont(part[1], part.Length > 2 ? part[2] : "");
+            if (file == null)
             {
                 Post(new JsonObject { ["type"] = "font", ["name"] = name, ["url"] = (string)null });
                 return;
             }
             string fontToken = Guid.NewGuid().ToString("N");
             // The installed file is served by token, like any other file the page may read.
-            _served[fontToken] = family;
+            _served[fontToken] = file;
             Post(new JsonObject { ["type"] = "font", ["name"] = name,
                                   ["url"] = $"https://{FileHost}/{fontToken}" });
             return;

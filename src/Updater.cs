@@ -53,8 +53,8 @@ public sealed class Updater
     ];
 
     /// <summary>
-    /// One to four parts of up to five digits each. This guarantees VKey succeeds and keeps the
-    /// version safe to use in a file name.
+    /// One to four parts of up to five digits each. This guarantees VersionKey succeeds and keeps
+    /// the version safe to use in a file name.
     /// </summary>
     private static readonly Regex VersionRe = new(@"^\d{1,5}(\.\d{1,5}){0,3}$");
     private static readonly Regex ShaRe = new(@"^[0-9a-fA-F]{64}$");
@@ -372,7 +372,7 @@ public sealed class Updater
             notes.Length > 2000 ? notes[..2000] : notes);
     }
 
-    public static int[]? VKey(string? v)
+    public static int[]? VersionKey(string? v)
     {
         // Leading spaces are allowed and trailing text is ignored, then missing parts are padded
         // with zeros. "2.1-beta" gives [2,1,0,0], and "1.2.3.4.5" gives [1,2,3,4]. Five-digit
@@ -387,8 +387,8 @@ public sealed class Updater
     /// <summary>-1, 0, or 1. An unreadable version is treated as oldest.</summary>
     public static int Compare(string a, string b)
     {
-        int[] pa = VKey(a) ?? new int[4];
-        int[] pb = VKey(b) ?? new int[4];
+        int[] pa = VersionKey(a) ?? new int[4];
+        int[] pb = VersionKey(b) ?? new int[4];
         for (int i = 0; i < 4; i++)
         {
             if (pa[i] != pb[i]) return pa[i].CompareTo(pb[i]);
@@ -435,7 +435,7 @@ public sealed class Updater
         string? v;
         // A throwing reader is treated the same as a file that states no version.
         try { v = ReadVersion(path); } catch { v = null; }
-        if (VKey(v) is null)
+        if (VersionKey(v) is null)
         {
             return "The downloaded installer doesn't say which version it is, so it was not installed.";
         }
