@@ -405,9 +405,8 @@ public partial class MainWindow : Window
         core.SetVirtualHostNameToFolderMapping(AppHost,
             Path.Combine(AppContext.BaseDirectory, "web"),
             CoreWebView2HostResourceAccessKind.Allow);
-        // This pattern must name the same host as FileHost. Requests it does not cover never reach
-        // ServeFile.
-        core.AddWebResourceRequestedFilter("https://files.velocitypdf/*",
+        // Requests this pattern does not cover never reach ServeFile.
+        core.AddWebResourceRequestedFilter($"https://{FileHost}/*",
             CoreWebView2WebResourceContext.All);
 
         core.WebResourceRequested += ServeFile;
@@ -2688,8 +2687,8 @@ public partial class MainWindow : Window
                 Keys = [key],
                 Fetch = (u, lim) =>
                 {
-                    if (u == "https://eldano.com/velocity-pdf/update.json") return Task.FromResult(
-                        System.Text.Encoding.UTF8.GetBytes(man.ToJsonString()));
+                    if (u == Updater.ManifestUrl) return Task.FromResult(
+                        Encoding.UTF8.GetBytes(man.ToJsonString()));
                     if (u == "https://eldano.com/velocity-pdf/download/VelocityPDF-Setup-0.9.0.exe")
                     {
                         // An installer bigger than the download limit is refused in the same way a
@@ -2718,7 +2717,7 @@ public partial class MainWindow : Window
                 var res = new JsonObject();
                 // The temp folders counted now are compared afterwards. Any increase shows
                 // downloads that were left behind.
-                int before = Directory.GetDirectories(Path.GetTempPath(), "velocity-pdf-update-*").Length;
+                int before = Directory.GetDirectories(Path.GetTempPath(), Updater.TempPrefix + "*").Length;
                 // The result is "none", "ok", "bad file" or the refusal message. The downloaded
                 // file and its folder are removed on every path.
                 static async Task<string> Outcome(Updater u, bool run = false)
@@ -2768,7 +2767,7 @@ public partial class MainWindow : Window
                 res["otherWindow"] = await Outcome(Install(Manifest(), others: () => 1), run: true);
                 res["otherWindowLaunched"] = launches.Count;
                 // This should be 0 once every case has cleaned up after itself.
-                res["tempLeft"] = Directory.GetDirectories(Path.GetTempPath(), "velocity-pdf-update-*").Length - before;
+                res["tempLeft"] = Directory.GetDirectories(Path.GetTempPath(), Updater.TempPrefix + "*").Length - before;
                 // The version check against this process's own file: its own version
                 // passes, another is refused.
                 string self = Environment.ProcessPath;

@@ -149,7 +149,7 @@ internal static class McpClients
             {
                 // Only this exact table header counts as already connected. When it is found,
                 // nothing is written and no backup is made.
-                if (text.Contains("[mcp_servers.velocity-pdf]")) return null; /* Already connected. */
+                if (text.Contains($"[mcp_servers.{ServerName}]")) return null; /* Already connected. */
                 // Backslashes are escaped before quotes, so the backslashes added for quotes are
                 // not doubled again; C:\a becomes C:\\a.
                 string esc(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
