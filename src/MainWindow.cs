@@ -1349,7 +1349,7 @@ public partial class MainWindow : Window
             }
             catch (UpdateError ex) { o["error"] = ex.Message; }
             catch (Exception) { o["error"] = "Eldano PDF couldn't download or check the update. Check the internet connection and try again."; }
-            Post(new JsonObject { ["type"] = "busy", ["text"] = (string)null });
+            Post(new JsonObject { ["type"] = "busy", ["text"] = null });
         }
         Post(o);
     }
@@ -1433,7 +1433,7 @@ public partial class MainWindow : Window
                 catch (Exception ex) { errors.Add(Path.GetFileName(path) + ": " + ex.Message); }
             }
         }
-        Post(new JsonObject { ["type"] = "busy", ["text"] = (string)null }); // clear
+        Post(new JsonObject { ["type"] = "busy", ["text"] = null }); // clear
         // All conversion failures go out in one message, joined with "; ".
         if (errors.Count > 0)
             Post(new JsonObject { ["type"] = "error",
@@ -1499,12 +1499,12 @@ public partial class MainWindow : Window
                                                   uri.AbsoluteUri, uri.Host + ".pdf");
             // Busy is cleared before the files are sent, so the page is not showing "busy" while
             // it opens the result.
-            Post(new JsonObject { ["type"] = "busy", ["text"] = (string)null });
+            Post(new JsonObject { ["type"] = "busy", ["text"] = null });
             SendFiles(purpose, [pdf], new HashSet<string> { pdf });
         }
         catch (Exception ex)
         {
-            Post(new JsonObject { ["type"] = "busy", ["text"] = (string)null });
+            Post(new JsonObject { ["type"] = "busy", ["text"] = null });
             Post(new JsonObject { ["type"] = "error", ["message"] = ex.Message });
             Post(new JsonObject { ["type"] = "cancel", ["purpose"] = purpose });
         }
@@ -2033,7 +2033,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             LogHost("font " + name + ": " + ex.Message);
-            Post(new JsonObject { ["type"] = "font", ["name"] = name, ["url"] = (string)null });
+            Post(new JsonObject { ["type"] = "font", ["name"] = name, ["url"] = null });
         }
     }
 
@@ -2051,7 +2051,7 @@ public partial class MainWindow : Window
             string file = FindInstalledFont(part[1], part.Length > 2 ? part[2] : "");
             if (file == null)
             {
-                Post(new JsonObject { ["type"] = "font", ["name"] = name, ["url"] = (string)null });
+                Post(new JsonObject { ["type"] = "font", ["name"] = name, ["url"] = null });
                 return;
             }
             string fontToken = Guid.NewGuid().ToString("N");
@@ -2086,7 +2086,7 @@ public partial class MainWindow : Window
         // A null url tells the page no font was found, rather than leaving it waiting.
         if (path == null)
         {
-            Post(new JsonObject { ["type"] = "font", ["name"] = name, ["url"] = (string)null });
+            Post(new JsonObject { ["type"] = "font", ["name"] = name, ["url"] = null });
             return;
         }
         string token = Guid.NewGuid().ToString("N");
@@ -2336,12 +2336,11 @@ public partial class MainWindow : Window
     /// </summary>
     void SetFrameTheme(bool dark)
     {
-        IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         int on = dark ? 1 : 0;
-        DwmSetWindowAttribute(hwnd, 20 /* DWMWA_USE_IMMERSIVE_DARK_MODE */, ref on, sizeof(int));
+        DwmSetWindowAttribute(Hwnd, 20 /* DWMWA_USE_IMMERSIVE_DARK_MODE */, ref on, sizeof(int));
         // COLORREF is 0x00BBGGRR, so RGB(11,15,22) is written 0x160F0B.
         int caption = dark ? 0x160F0B /* RGB(11,15,22) */ : 0xFFFFFF;
-        DwmSetWindowAttribute(hwnd, 35 /* DWMWA_CAPTION_COLOR */, ref caption, sizeof(int));
+        DwmSetWindowAttribute(Hwnd, 35 /* DWMWA_CAPTION_COLOR */, ref caption, sizeof(int));
 
         var bg = dark ? System.Windows.Media.Color.FromRgb(11, 15, 22) : System.Windows.Media.Color.FromRgb(243, 245, 249);
         Background = new System.Windows.Media.SolidColorBrush(bg);

@@ -3,7 +3,7 @@ namespace VelocityPDF;
 /// <summary>
 /// Handlers that catch InvalidOperationException also catch this type.
 /// </summary>
-internal sealed class NetworkException : System.InvalidOperationException
+internal sealed class NetworkException : InvalidOperationException
 {
     public NetworkException(string message) : base(message) { }
 }

@@ -188,7 +188,7 @@ internal static class Revocation
     /// not minimally encoded, which AsnWriter refuses; such a serial is then
     /// written by hand, byte for byte as the certificate has it.
     /// </summary>
-    internal static void WriteSerial(AsnWriter w, System.ReadOnlySpan<byte> serial)
+    internal static void WriteSerial(AsnWriter w, ReadOnlySpan<byte> serial)
     {
         try
         {
@@ -221,7 +221,7 @@ internal static class Revocation
         return oid == "1.3.14.3.2.26" ? HashAlgorithmName.SHA1
         : oid == "2.16.840.1.101.3.4.2.1" ? HashAlgorithmName.SHA256
         : oid == "2.16.840.1.101.3.4.2.2" ? HashAlgorithmName.SHA384
-        : oid == "2.16.840.1.101.3.4.2.3" ? HashAlgorithmName.SHA512 : (HashAlgorithmName?)null;
+        : oid == "2.16.840.1.101.3.4.2.3" ? HashAlgorithmName.SHA512 : null;
     }
 
     private static byte[] Hash(HashAlgorithmName h, ReadOnlySpan<byte> d)

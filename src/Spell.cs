@@ -132,7 +132,7 @@ internal static partial class Spell
     /// the first non-zero return. A null fetched-count pointer is allowed because only one item is
     /// asked for per call.
     /// </summary>
-    private static System.Collections.Generic.IEnumerable<string> Strings(
+    private static IEnumerable<string> Strings(
         System.Runtime.InteropServices.ComTypes.IEnumString e, int max)
     {
         var buf = new string[1];
