@@ -145,7 +145,7 @@ public partial class MainWindow : Window
     readonly ConcurrentDictionary<string, int> _streaming = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Approval for agents, toggle
+    /// The file that keeps whether AI apps may work with the window, as switched in the page.
     /// </summary>
     static string AgentFile => Path.Combine(Data, "ai-apps.json");
     /// <summary>
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Secret, on this PC alone
+    /// A secret the page saved, which only this Windows user on this PC can read back.
     /// </summary>
     string ReadSecret(string name)
     {
