@@ -24,9 +24,6 @@ internal static class Converter
     private static readonly string[] Slides = { ".ppt", ".pptx", ".pptm", ".odp" };
     private static readonly string[] Web    = { ".html", ".htm", ".mht", ".mhtml", ".txt", ".md", ".svg", ".xml", ".json", ".log" };
 
-    /// <summary>The ids of the Office processes the converter started itself.</summary>
-    private static readonly HashSet<int> Ours = new HashSet<int>();
-
     public static bool CanConvert(string path)
     {
         var e = Path.GetExtension(path).ToLowerInvariant();
@@ -77,7 +74,7 @@ internal static class Converter
     }
 
     /// <summary>
-    /// Starts one of the Office applications and remembers every process it started, so closing
+    /// Starts one of the Office applications and gives back every process it started, so closing
     /// can only ever close these and never one the user has running their own documents in.
     /// </summary>
     private static dynamic Start(string progId, string process, out bool startedByUs, out List<int> started)
@@ -94,34 +91,25 @@ internal static class Converter
         dynamic app = Activator.CreateInstance(type)!;
         started = Process.GetProcessesByName(process).Where(p => !before.Contains(p.Id)).Select(p => p.Id).ToList();
         startedByUs = started.Count > 0;
-        // Locked because each conversion runs on its own STA thread and several may run at once.
-        lock (Ours) foreach (var id in started) Ours.Add(id);
         return app;
     }
 
     /// <summary>
-    /// Closes the Office processes this conversion started and gave up on, and removes them from
-    /// the record rather than leaving a dead PID there to throw on the next conversion. Another
-    /// conversion's processes are left to it, as they may still be working.
+    /// Closes the Office processes this conversion started and gave up on. Another conversion's
+    /// processes are left to it, as they may still be working.
     /// </summary>
     private static void EnsureClosed(string process, List<int> started)
     {
-        List<int> ids;
-        // This is a copy taken under the lock, so other threads are not blocked through waits of
-        // up to 10 seconds each, and removals don't disturb the loop.
-        lock (Ours) ids = Ours.Where(started.Contains).ToList();
-        foreach (var id in ids)
+        foreach (var id in started)
         {
             try
             {
                 var p = Process.GetProcessById(id);
-                if (!p.ProcessName.Equals(process, StringComparison.OrdinalIgnoreCase)) { lock (Ours) Ours.Remove(id); continue; }   // the PID was reused
+                if (!p.ProcessName.Equals(process, StringComparison.OrdinalIgnoreCase)) continue;   // the PID was reused
                 // After Quit, a process gets 10 seconds to exit on its own before it is killed.
                 if (!p.WaitForExit(10000)) p.Kill();
             }
             catch (ArgumentException) { }   // already gone
-            // The id leaves the record whether the process exited, was killed or was already gone.
-            lock (Ours) Ours.Remove(id);
         }
     }
 
